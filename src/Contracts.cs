@@ -37,10 +37,8 @@ namespace FenroVik
 
         public void Validate()
         {
-            SafeIO.CustomerDirectoryName(StoreName); SafeIO.Email(CustomerEmail);
-            // The company recipient is set by the server's mail setup, which may come after the
-            // first store is added.
-            if (!string.IsNullOrEmpty(CompanyEmail)) SafeIO.Email(CompanyEmail);
+            // Failure notices go to both recipients, so both are required.
+            SafeIO.CustomerDirectoryName(StoreName); SafeIO.Email(CustomerEmail); SafeIO.Email(CompanyEmail);
             TimeSpan time;
             if (!TimeSpan.TryParseExact(Time ?? "", @"hh\:mm", CultureInfo.InvariantCulture, out time) || time.TotalHours >= 24) throw new ArgumentException("Use a daily time such as 01:00.");
             if ((Frequency != "Daily" && Frequency != "Weekly") || WeekDays < 1 || WeekDays > 127) throw new ArgumentException("Select at least one recurring weekday in the backup calendar.");

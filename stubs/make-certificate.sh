@@ -19,7 +19,9 @@ openssl rsa -in "$work/key.pem" -outform PVK -pvk-none -out "$dir/$port.pvk" 2>/
 if [ "${2:-}" = "--trust" ]; then
   out="${3:?--trust needs a folder}"; mkdir -p "$out"
   cp "$work/cert.pem" "$out/localhost.pem"; cp "$work/key.pem" "$out/localhost.key"
-  openssl pkcs12 -export -in "$work/cert.pem" -inkey "$work/key.pem" -passout pass: -out "$out/localhost.pfx"
-  cert-sync "$out/localhost.pem" >/dev/null
+  openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in "$work/cert.pem" -inkey "$work/key.pem" -passout pass: -out "$out/localhost.pfx"
+  # cert-sync takes its input as the whole trust list, so the system's CAs go in with it.
+  cat /etc/ssl/certs/ca-certificates.crt "$work/cert.pem" > "$work/bundle.pem"
+  cert-sync "$work/bundle.pem" >/dev/null
 fi
 sha256sum "$dir/$port.cer" | cut -c1-64

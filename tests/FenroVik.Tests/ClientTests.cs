@@ -101,7 +101,7 @@ namespace FenroVik.Tests
             Assert.False(BackupEngine.History(root).Single(x => x.Id == first.Id).LocalRetained);
             // An archive still waiting for its upload stays, whatever the count.
             settings.CloudEnabled = true; settings.Endpoint = "http://127.0.0.1:" + Kit.FreePort(); settings.AllowLoopbackHttp = true; settings.StoreId = "corner-shop";
-            settings.ProtectedAccessKey = SafeIO.Protect(new string('k', 44)); settings.CustomerEmail = "owner@corner.example";
+            settings.ProtectedAccessKey = SafeIO.Protect(new string('k', 44)); settings.CustomerEmail = "owner@corner.example"; settings.CompanyEmail = "alerts@vendor.example";
             BackupResult pending = ClientOperations.Run(root, settings, null, None);
             Thread.Sleep(1100);
             BackupResult last = ClientOperations.Run(root, settings, null, None);

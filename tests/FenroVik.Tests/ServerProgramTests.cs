@@ -17,13 +17,13 @@ namespace FenroVik.Tests
             return captured.ToString();
         }
 
-        /// <summary>--init, with the data root moved into the test folder as an operator would edit it.</summary>
+        /// <summary>--init, with the data root moved into the test folder and the company recipient set, as --mail does.</summary>
         static string Init()
         {
             string root = Kit.Folder();
             Run(0, "--init", "--root", root, "--public-url", "https://127.0.0.1:9443/");
             string path = Path.Combine(root, "server.json");
-            ServerConfig config = SafeIO.Read<ServerConfig>(path); config.DataRoot = Path.Combine(root, "data"); SafeIO.Write(path, config);
+            ServerConfig config = SafeIO.Read<ServerConfig>(path); config.DataRoot = Path.Combine(root, "data"); config.CompanyEmail = "alerts@vendor.example"; SafeIO.Write(path, config);
             return root;
         }
 
