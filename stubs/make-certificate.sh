@@ -12,7 +12,7 @@ port="${1:?Usage: make-certificate.sh PORT [--trust FOLDER]}"
 dir="$HOME/.config/.mono/httplistener"
 work=$(mktemp -d); trap 'rm -rf "$work"' EXIT
 mkdir -p "$dir"
-openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost" \
+openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost/OU=stand-in $(openssl rand -hex 4)" \
   -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -keyout "$work/key.pem" -out "$work/cert.pem" 2>/dev/null
 openssl x509 -in "$work/cert.pem" -outform DER -out "$dir/$port.cer"
 openssl rsa -in "$work/key.pem" -outform PVK -pvk-none -out "$dir/$port.pvk" 2>/dev/null
