@@ -52,21 +52,12 @@ namespace FenroVik
                 if (existing && !File.Exists(source) && !Directory.Exists(source)) throw new FileNotFoundException("A backup source is missing: " + source);
             }
             if (plan.KeepCount < 1 || plan.KeepCount > 10) throw new ArgumentException("Keep between 1 and 10 backups.");
-            TimeSpan time;
-            if (!TimeSpan.TryParseExact(plan.Time ?? "", @"hh\:mm", CultureInfo.InvariantCulture, out time) || time.TotalHours >= 24) throw new ArgumentException("Use a daily time such as 01:00.");
-            if ((plan.Frequency != "Daily" && plan.Frequency != "Weekly") || plan.WeekDays < 1 || plan.WeekDays > 127) throw new ArgumentException("Select at least one recurring weekday in the backup calendar.");
+            StoreProfile.ValidateSchedule(plan.Time, plan.Frequency, plan.WeekDays);
         }
 
         public static void AtomicXml(string path, XDocument doc)
         {
-            path = FullPath(path); SafeIO.NoLinks(path); Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-            try
-            {
-                using (FileStream output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { doc.Save(output); output.Flush(true); }
-                if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
-            }
-            finally { if (File.Exists(temp)) File.Delete(temp); }
+            SafeIO.Replace(FullPath(path), output => doc.Save(output));
         }
 
         public static XDocument ReadXml(string path)

@@ -39,11 +39,17 @@ namespace FenroVik
         {
             // Failure notices go to both recipients, so both are required.
             SafeIO.CustomerDirectoryName(StoreName); SafeIO.Email(CustomerEmail); SafeIO.Email(CompanyEmail);
-            TimeSpan time;
-            if (!TimeSpan.TryParseExact(Time ?? "", @"hh\:mm", CultureInfo.InvariantCulture, out time) || time.TotalHours >= 24) throw new ArgumentException("Use a daily time such as 01:00.");
-            if ((Frequency != "Daily" && Frequency != "Weekly") || WeekDays < 1 || WeekDays > 127) throw new ArgumentException("Select at least one recurring weekday in the backup calendar.");
+            ValidateSchedule(Time, Frequency, WeekDays);
             if (GraceMinutes < 15 || GraceMinutes > 1440) throw new ArgumentException("Use an alert delay of 15 to 1440 minutes.");
             Zone();
+        }
+
+        /// <summary>Time is two-digit 24-hour "HH:mm"; Frequency is Daily or Weekly with at least one weekday.</summary>
+        internal static void ValidateSchedule(string time, string frequency, int weekDays)
+        {
+            TimeSpan parsed;
+            if (!TimeSpan.TryParseExact(time ?? "", @"hh\:mm", CultureInfo.InvariantCulture, out parsed) || parsed.TotalHours >= 24) throw new ArgumentException("Use a daily time such as 01:00.");
+            if ((frequency != "Daily" && frequency != "Weekly") || weekDays < 1 || weekDays > 127) throw new ArgumentException("Select at least one recurring weekday in the backup calendar.");
         }
 
         TimeZoneInfo Zone()
