@@ -12,8 +12,20 @@ port="${1:?Usage: make-certificate.sh PORT [--trust FOLDER]}"
 dir="$HOME/.config/.mono/httplistener"
 work=$(mktemp -d); trap 'rm -rf "$work"' EXIT
 mkdir -p "$dir"
-openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=localhost/OU=stand-in $(openssl rand -hex 4)" \
-  -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -keyout "$work/key.pem" -out "$work/cert.pem" 2>/dev/null
+# Mono misreads a .pvk key whose private exponent or CRT values are shorter than their full length
+# (a leading zero byte), and its TLS handshakes then fail; such a key is made again.
+full_length() {
+  openssl rsa -in "$1" -noout -text 2>/dev/null | python3 -c '
+import re, sys
+want = {"privateExponent": 256, "prime1": 128, "prime2": 128, "exponent1": 128, "exponent2": 128, "coefficient": 128}
+for name, body in re.findall(r"^(\w+):\n((?:[ \t]+[0-9a-f:]+\n)+)", sys.stdin.read(), re.M):
+    octets = re.sub(r"[^0-9a-f:]", "", body).strip(":").split(":")
+    if len(octets) > 1 and octets[0] == "00" and int(octets[1], 16) >= 0x80: octets = octets[1:]
+    if name in want and len(octets) != want[name]: sys.exit(1)'
+}
+until openssl genrsa -out "$work/key.pem" 2048 2>/dev/null && full_length "$work/key.pem"; do :; done
+openssl req -x509 -key "$work/key.pem" -days 825 -subj "/CN=localhost/OU=stand-in $(openssl rand -hex 4)" \
+  -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -out "$work/cert.pem" 2>/dev/null
 openssl x509 -in "$work/cert.pem" -outform DER -out "$dir/$port.cer"
 openssl rsa -in "$work/key.pem" -outform PVK -pvk-none -out "$dir/$port.pvk" 2>/dev/null
 if [ "${2:-}" = "--trust" ]; then
