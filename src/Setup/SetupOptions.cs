@@ -34,11 +34,12 @@ namespace FenroVik.Setup
         }
         /// <summary>
         /// The customer alert address must differ from the company recipient. Both are normalised
-        /// by SafeIO.Email and compared without regard to case.
+        /// by SafeIO.Email and compared without regard to case. With a connection file and no
+        /// customer email given, the file's is checked, as Install then saves it.
         /// </summary>
         public void ValidateAlertRecipients(string companyEmail)
         {
-            string recipient=SafeIO.Email(CustomerEmail);
+            string recipient=SafeIO.Email(string.IsNullOrWhiteSpace(CustomerEmail)&&Connection!=null?Connection.CustomerEmail:CustomerEmail);
             if(string.Equals(recipient,SafeIO.Email(companyEmail),StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("The server is connected. "+companyEmail+" is already the FenroVik alert recipient. Enter a different customer email for backup alerts, then check the connection again.");

@@ -54,6 +54,7 @@ namespace FenroVik.Tests
             // An existing store keeps its key, and a bad email is refused.
             Assert.Contains("already exists", Run(1, "--add-store", "corner-shop", "--name", "Corner Shop", "--customer-email", "owner@corner.example", "--root", root));
             Assert.Contains("valid email", Run(1, "--add-store", "other", "--name", "Other", "--customer-email", "nobody", "--root", root));
+            Assert.Contains("valid email", Run(1, "--add-store", "other", "--name", "Other", "--root", root));
         }
 
         [Fact]

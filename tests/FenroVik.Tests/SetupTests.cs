@@ -104,10 +104,10 @@ namespace FenroVik.Tests
             {
                 Enrolment connection = cloud.Engine().AddStore("corner-shop", "Corner Shop", "owner@corner.example");
                 string folder = Kit.Folder(); SetupPaths paths = Paths(false, folder);
-                SetupOptions options = new SetupOptions { CustomerName = "Corner Shop", CustomerEmail = "owner@corner.example", LocalRoot = Path.Combine(folder, "backups"), Connection = connection };
+                SetupOptions options = new SetupOptions { CustomerName = "Corner Shop", LocalRoot = Path.Combine(folder, "backups"), Connection = connection };
                 SetupCore.Install(paths, options, SetupFiles.ExtractPayload(), Installer, new TestWindows(), null);
                 ClientSettings settings = ClientSettings.Load(paths.StateDirectory);
-                Assert.Equal(new[] { "corner-shop", "alerts@vendor.example", cloud.Config.CertificateSha256 }, new[] { settings.StoreId, settings.CompanyEmail, settings.CertificateSha256 });
+                Assert.Equal(new[] { "corner-shop", "owner@corner.example", "alerts@vendor.example", cloud.Config.CertificateSha256 }, new[] { settings.StoreId, settings.CustomerEmail, settings.CompanyEmail, settings.CertificateSha256 });
                 Assert.True(Directory.Exists(Path.Combine(folder, "backups", "Corner Shop")));
                 Assert.True(new CloudClient(settings).Status(CancellationToken.None).Ready);
 
