@@ -114,6 +114,7 @@ namespace FenroVik.Tests
         public void SettingsAndPlansRefuseWhatARunCannotDo()
         {
             ClientSettings settings = Local(); string root = Kit.Root(settings);
+            using (new RunLease(root)) Assert.Contains("Another FenroVik backup task", Assert.Throws<InvalidOperationException>(() => ClientOperations.Run(root, settings, null, None)).Message);
             settings.Destination = Path.Combine(settings.Sources[0], "Backups");
             Assert.Contains("outside the files", Assert.Throws<ArgumentException>(() => ClientOperations.Run(root, settings, null, None)).Message);
             settings = Local(); settings.Sources.Add(Path.Combine(Kit.Folder(), "Missing"));
