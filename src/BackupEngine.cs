@@ -173,8 +173,8 @@ namespace FenroVik
         /// </summary>
         static IEnumerable<string> Entries(string source)
         {
-            if (File.Exists(source)) { SafeIO.NoLinks(source); yield return source; yield break; }
             SafeIO.NoLinks(source);
+            if (File.Exists(source)) { yield return source; yield break; }
             Stack<string> pending = new Stack<string>(); pending.Push(source);
             while (pending.Count > 0)
             {
