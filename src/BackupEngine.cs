@@ -63,7 +63,13 @@ namespace FenroVik
         public static XDocument ReadXml(string path)
         {
             SafeIO.NoLinks(path);
-            using (XmlReader reader = XmlReader.Create(path, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) return XDocument.Load(reader);
+            using (Stream stream = File.OpenRead(path)) return ReadXml(stream);
+        }
+
+        /// <summary>DTDs are prohibited and no outside resource is resolved.</summary>
+        static XDocument ReadXml(Stream stream)
+        {
+            using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) return XDocument.Load(reader);
         }
 
         /// <summary>
@@ -220,8 +226,7 @@ namespace FenroVik
                 ZipArchiveEntry entry = zip.GetEntry(ManifestEntry);
                 if (entry == null) throw new InvalidDataException("The backup ZIP has no FenroVik manifest.");
                 XElement manifest;
-                using (Stream stream = entry.Open())
-                using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null })) manifest = XDocument.Load(reader).Root;
+                using (Stream stream = entry.Open()) manifest = ReadXml(stream).Root;
                 if (manifest == null || (string)manifest.Attribute("id") != run.Id) throw new InvalidDataException("The backup ZIP belongs to a different backup run.");
                 foreach (XElement file in manifest.Elements("File"))
                 {
