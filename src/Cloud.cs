@@ -101,16 +101,17 @@ public sealed class CloudClient{
      offset=state.Offset;sent=true;if(progress!=null)progress("Uploading to FenroVik Cloud  "+Math.Floor(offset*100.0/length).ToString("0")+"%  ·  "+SafeIO.Size(offset)+" / "+SafeIO.Size(length));
     }catch(Exception ex){
      // Cancellation, the last attempt, data mismatches and a rejected access key are not retried.
-     if(token.IsCancellationRequested)throw new OperationCanceledException(token);if(attempt==3||ex is InvalidDataException||ex is InvalidOperationException)throw;
+     if(token.IsCancellationRequested)throw new OperationCanceledException(token);if(attempt==3||ex is InvalidDataException||ex is InvalidOperationException&&!(ex is WebException))throw;
      // Waits 2, 4 and 8 seconds after attempts 0, 1 and 2. It returns early if cancelled.
      if(token.WaitHandle.WaitOne(TimeSpan.FromSeconds(Math.Pow(2,attempt+1))))token.ThrowIfCancellationRequested();
      try{
       // If the reply was lost but the server stored the chunk, the offset already equals
       // before+count and the chunk counts as sent. An offset still at before retries it, and any
-      // other offset is a conflict.
+      // other offset is a conflict. A server that is still unreachable leaves the chunk to the next
+      // attempt.
       var confirmed=Json<UploadState>("backups/"+run.Id+"/offset","GET",null,token);if(confirmed.Length!=length||confirmed.Sha256!=hash)throw new InvalidDataException("Upload checksum changed.");
       if(confirmed.Offset==before+count){state=confirmed;offset=confirmed.Offset;sent=true;}else if(confirmed.Offset!=before)throw new InvalidDataException("The server reported an unexpected upload position.");
-     }catch(FileNotFoundException){}
+     }catch(IOException){}
     }
    }}
   // The server must mark the upload complete after the last chunk. Sending every byte is not

@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using FenroVik;
 using FenroVik.Server;
 using Xunit;
@@ -88,6 +89,8 @@ namespace FenroVik.Tests
             using (Cloud cloud = new Cloud())
             {
                 ClientSettings settings = cloud.Connect("corner-shop");
+                byte[] noise = new byte[5 * 1024 * 1024]; new Random(1).NextBytes(noise);
+                File.WriteAllBytes(Path.Combine(settings.Sources[0], "photo.bin"), noise);
                 BackupResult run = LocalRun(settings);
                 byte[] bytes = File.ReadAllBytes(run.ArchivePath); string hash = SafeIO.Hash(run.ArchivePath, None), name = Path.GetFileName(run.ArchivePath);
                 ServerEngine engine = cloud.Engine();
@@ -96,7 +99,9 @@ namespace FenroVik.Tests
                 Assert.Equal(409, Assert.Throws<ApiException>(() => engine.Upload("corner-shop", run.Id, 100, bytes.Length, new string('a', 64), name, run.Started, new MemoryStream(bytes, 100, 10), 10)).Status);
                 Assert.Equal(409, Assert.Throws<ApiException>(() => engine.Upload("corner-shop", run.Id, 200, bytes.Length, hash, name, run.Started, new MemoryStream(bytes, 200, 10), 10)).Status);
                 Assert.Equal(400, Assert.Throws<ApiException>(() => engine.Upload("corner-shop", run.Id, 100, bytes.Length, hash.ToUpperInvariant(), name, run.Started, new MemoryStream(bytes, 100, 10), 10)).Status);
-                CloudBackup receipt = new CloudClient(settings).Upload(run, null, None);
+                // The server goes away after the first chunk and is still away when the offset is rechecked.
+                bool stopped = false;
+                CloudBackup receipt = new CloudClient(settings).Upload(run, text => { if (!stopped && text.StartsWith("Uploading")) { stopped = true; cloud.Stop(); Task.Delay(3000).ContinueWith(_ => cloud.Start()); } }, None);
                 Assert.Equal(hash, receipt.Sha256);
                 Assert.Equal(receipt.Id, new CloudClient(settings).Upload(run, null, None).Id);
                 settings.StoreId = "other-shop";
