@@ -217,20 +217,31 @@ namespace FenroVik.Server {
                 if (File.Exists(UploadPath(id, run))) File.Delete(UploadPath(id, run));
                 throw new ApiException(422, "The uploaded ZIP failed SHA-256 verification. Upload it again.");
             }
-            using (ZipArchive zip = ZipFile.OpenRead(source))
+            // An archive without this run's manifest is dropped like a wrong checksum, so the run
+            // can be sent again.
+            try
             {
-                ZipArchiveEntry manifest = zip.GetEntry("FenroVik-Backup/manifest.xml");
-                // The manifest is limited to 32 MiB and DTDs are prohibited, which bounds what
-                // parsing an uploaded archive can cost.
-                if (manifest == null || manifest.Length > 32L * 1024 * 1024) throw new ApiException(422, "The uploaded file has no FenroVik backup manifest.");
-                using (Stream stream = manifest.Open())
-                using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing=DtdProcessing.Prohibit, XmlResolver=null, MaxCharactersInDocument=32L * 1024 * 1024 }))
+                using (ZipArchive zip = ZipFile.OpenRead(source))
                 {
-                    XElement doc = XDocument.Load(reader).Root;
-                    // The manifest ID must equal the run ID, so a valid ZIP from another run
-                    // cannot be filed under this one.
-                    if (doc == null || (string)doc.Attribute("id") != run) throw new ApiException(422, "The archive manifest belongs to a different backup.");
+                    ZipArchiveEntry manifest = zip.GetEntry("FenroVik-Backup/manifest.xml");
+                    // The manifest is limited to 32 MiB and DTDs are prohibited, which bounds what
+                    // parsing an uploaded archive can cost.
+                    if (manifest == null || manifest.Length > 32L * 1024 * 1024) throw new ApiException(422, "The uploaded file has no FenroVik backup manifest.");
+                    using (Stream stream = manifest.Open())
+                    using (XmlReader reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing=DtdProcessing.Prohibit, XmlResolver=null, MaxCharactersInDocument=32L * 1024 * 1024 }))
+                    {
+                        XElement doc = XDocument.Load(reader).Root;
+                        // The manifest ID must equal the run ID, so a valid ZIP from another run
+                        // cannot be filed under this one.
+                        if (doc == null || (string)doc.Attribute("id") != run) throw new ApiException(422, "The archive manifest belongs to a different backup.");
+                    }
                 }
+            }
+            catch (Exception e) when (e is ApiException || e is InvalidDataException || e is XmlException)
+            {
+                if (File.Exists(partial)) File.Delete(partial);
+                if (File.Exists(UploadPath(id, run))) File.Delete(UploadPath(id, run));
+                throw;
             }
             // The visible name is chosen once and saved before the move. A restart between naming
             // and moving then reuses the same name instead of allocating a second one.
