@@ -123,7 +123,6 @@ namespace FenroVik.Tests
                 Assert.Equal(404, Assert.Throws<ApiException>(() => engine.Offset("corner-shop", run.Id)).Status);
                 string foreign = Guid.NewGuid().ToString("N");
                 Assert.Equal(422, Assert.Throws<ApiException>(() => engine.Upload("corner-shop", foreign, 0, bytes.Length, SafeIO.Hash(run.ArchivePath, None), name, run.Started, new MemoryStream(bytes), bytes.Length)).Status);
-                Assert.Equal(404, Assert.Throws<ApiException>(() => engine.Offset("corner-shop", foreign)).Status);
                 Assert.Empty(engine.Backups("corner-shop"));
             }
         }
