@@ -4,9 +4,7 @@ namespace FenroVik
     using System.Collections.Generic;
     using System.Globalization;
     using System.IO;
-    using System.IO.Compression;
     using System.Linq;
-    using System.Security.Cryptography;
     using System.Xml.Linq;
 
     public sealed class BackupPlan
