@@ -82,28 +82,28 @@ namespace FenroVik
             if (!File.Exists(path)) throw new InvalidOperationException("No backup settings have been saved yet. Choose the files and backup folder first.");
             try
             {
-                XElement r = BackupEngine.ReadXml(path).Root;
+                XElement root = BackupEngine.ReadXml(path).Root;
                 // Any other root or version is rejected before any field is read.
-                if (r == null || r.Name != "BackupPlan" || (string)r.Attribute("version") != "1") throw new InvalidDataException("Unrecognized backup settings format.");
+                if (root == null || root.Name != "BackupPlan" || (string)root.Attribute("version") != "1") throw new InvalidDataException("Unrecognized backup settings format.");
                 // A missing Sources, KeepCount, CloudEnabled, StartDate, WeekDays, Wake or CatchUp
                 // element throws. A missing string element becomes null, and ClientName falls back
                 // to the machine name. Any throw is wrapped by the catch below.
-                BackupPlan p = new BackupPlan
+                BackupPlan plan = new BackupPlan
                 {
-                    Sources = r.Element("Sources").Elements("Source").Select(delegate(XElement s) { return s.Value; }).ToList(),
-                    ClientName = (string)r.Element("ClientName") ?? Environment.MachineName,
-                    Destination = (string)r.Element("Destination"), KeepCount = (int)r.Element("KeepCount"),
-                    CloudEnabled = (bool)r.Element("CloudEnabled"), CloudEndpoint = (string)r.Element("CloudEndpoint"),
-                    CloudStoreId = (string)r.Element("CloudStoreId"),
-                    StartDate = DateTime.ParseExact((string)r.Element("StartDate"), "yyyy-MM-dd", CultureInfo.InvariantCulture),
-                    Time = (string)r.Element("Time"), Frequency = (string)r.Element("Frequency"),
-                    WeekDays = (int)r.Element("WeekDays"), Account = (string)r.Element("Account"),
-                    Wake = (bool)r.Element("Wake"), CatchUp = (bool)r.Element("CatchUp")
+                    Sources = root.Element("Sources").Elements("Source").Select(delegate(XElement s) { return s.Value; }).ToList(),
+                    ClientName = (string)root.Element("ClientName") ?? Environment.MachineName,
+                    Destination = (string)root.Element("Destination"), KeepCount = (int)root.Element("KeepCount"),
+                    CloudEnabled = (bool)root.Element("CloudEnabled"), CloudEndpoint = (string)root.Element("CloudEndpoint"),
+                    CloudStoreId = (string)root.Element("CloudStoreId"),
+                    StartDate = DateTime.ParseExact((string)root.Element("StartDate"), "yyyy-MM-dd", CultureInfo.InvariantCulture),
+                    Time = (string)root.Element("Time"), Frequency = (string)root.Element("Frequency"),
+                    WeekDays = (int)root.Element("WeekDays"), Account = (string)root.Element("Account"),
+                    Wake = (bool)root.Element("Wake"), CatchUp = (bool)root.Element("CatchUp")
                 };
                 // Loaded values pass the same checks as Save, so an edited file cannot bring in a
                 // plan that Save would refuse.
-                BackupEngine.Validate(p, false);
-                return p;
+                BackupEngine.Validate(plan, false);
+                return plan;
             }
             catch (Exception ex) { throw new InvalidOperationException("The saved backup settings could not be read. Review and save the backup settings again. " + ex.Message, ex); }
         }

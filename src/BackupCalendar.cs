@@ -45,8 +45,8 @@ namespace FenroVik
             TimeSpan local;
             if (!TimeSpan.TryParseExact(timeBox.Text, "hh\\:mm", System.Globalization.CultureInfo.InvariantCulture, out local)) { nextRun.Text = "Enter a time from 00:00 to 23:59. You can type four digits, such as 1225."; return; }
             var rule = Rule(); if (rule.WeekDays == 0) { nextRun.Text = "Select at least one weekday in the calendar."; return; }
-            DateTime now = System.DateTime.UtcNow, address = now.ToLocalTime().Date;
-            for (int i = 0; i <= 7; i++) { DateTime date = address.AddDays(i); if (!rule.RunsOn(date)) continue; DateTime due = rule.DueUtc(date); if (due <= now) continue; nextRun.Text = (Daily ? "Every day" : string.Join(", ", System.Linq.Enumerable.Range(0, 7).Where(d => (weekdays & (1 << d)) != 0).Select(d => culture.DateTimeFormat.GetAbbreviatedDayName((System.DayOfWeek)d)))) + " at " + timeBox.Text + "   |   Next planned: " + due.ToLocalTime().ToString("ddd, MMM d, yyyy HH:mm", culture); return; }
+            DateTime now = System.DateTime.UtcNow, today = now.ToLocalTime().Date;
+            for (int i = 0; i <= 7; i++) { DateTime date = today.AddDays(i); if (!rule.RunsOn(date)) continue; DateTime due = rule.DueUtc(date); if (due <= now) continue; nextRun.Text = (Daily ? "Every day" : string.Join(", ", System.Linq.Enumerable.Range(0, 7).Where(d => (weekdays & (1 << d)) != 0).Select(d => culture.DateTimeFormat.GetAbbreviatedDayName((System.DayOfWeek)d)))) + " at " + timeBox.Text + "   |   Next planned: " + due.ToLocalTime().ToString("ddd, MMM d, yyyy HH:mm", culture); return; }
         }
         void DrawMonth()
         {

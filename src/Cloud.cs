@@ -28,7 +28,7 @@ public sealed class CloudClient{
   if(!string.IsNullOrEmpty(settings.CertificateSha256))request.ServerCertificateValidationCallback=delegate(object sender,X509Certificate cert,X509Chain chain,SslPolicyErrors errors){
    // Accepts the server only while its certificate is inside its validity dates and the SHA-256 of
    // its raw bytes matches the configured pin, compared in lower case.
-   if(cert==null)return false;using(var cert2=new X509Certificate2(cert))using(var sha=System.Security.Cryptography.SHA256.Create())return DateTime.UtcNow>=cert2.NotBefore.ToUniversalTime()&&DateTime.UtcNow<=cert2.NotAfter.ToUniversalTime()&&SafeIO.FixedEquals(SafeIO.Hex(sha.ComputeHash(cert2.RawData)),settings.CertificateSha256.ToLowerInvariant());};
+   if(cert==null)return false;using(var certificate=new X509Certificate2(cert))using(var sha=System.Security.Cryptography.SHA256.Create())return DateTime.UtcNow>=certificate.NotBefore.ToUniversalTime()&&DateTime.UtcNow<=certificate.NotAfter.ToUniversalTime()&&SafeIO.FixedEquals(SafeIO.Hex(sha.ComputeHash(certificate.RawData)),settings.CertificateSha256.ToLowerInvariant());};
   return request;
  }
  static string ReadResponse(HttpWebRequest request){

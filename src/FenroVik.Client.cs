@@ -51,8 +51,8 @@ namespace FenroVik
             try
             {
                 CloudClient client = new CloudClient(settings);
-                CloudBackup up = client.Upload(result, progress, token);
-                BackupEngine.MarkUploaded(result, root, up.Id);
+                CloudBackup uploaded = client.Upload(result, progress, token);
+                BackupEngine.MarkUploaded(result, root, uploaded.Id);
             }
             catch (Exception ex)
             {
@@ -230,7 +230,7 @@ namespace FenroVik
                             ClientSettings recipient = hadSettings && !string.IsNullOrWhiteSpace(previous.Endpoint) ? previous : settings;
                             new CloudClient(recipient).Configure(profile, hadSettings ? previous.CloudKeepCount : settings.CloudKeepCount, CancellationToken.None);
                         }
-                        catch (Exception mailEx) { rollback.Add("Server monitoring may need to be resaved: " + mailEx.Message); }
+                        catch (Exception cloudEx) { rollback.Add("Server monitoring may need to be resaved: " + cloudEx.Message); }
                     throw new InvalidOperationException(stage + " failed. " + ex.Message + (rollback.Count > 0 ? " " + string.Join(" ", rollback) : ""), ex);
                 }
             }
@@ -256,10 +256,10 @@ namespace FenroVik
                 {
                     // The trailing slash is trimmed so directory entries pass the same checks as
                     // files.
-                    string n = entry.FullName.TrimEnd('/');
-                    if (string.IsNullOrEmpty(n) || n.Contains("\\") || n.Contains(":") || n.Split('/').Any(x => x == "." || x == ".." || x.Length == 0 || x.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || !seen.Add(n))
+                    string name = entry.FullName.TrimEnd('/');
+                    if (string.IsNullOrEmpty(name) || name.Contains("\\") || name.Contains(":") || name.Split('/').Any(x => x == "." || x == ".." || x.Length == 0 || x.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) || !seen.Add(name))
                         throw new InvalidDataException("The ZIP contains an unsafe or duplicate recovery path.");
-                    string full = Path.GetFullPath(Path.Combine(destination, n.Replace('/', '\\')));
+                    string full = Path.GetFullPath(Path.Combine(destination, name.Replace('/', '\\')));
                     if (!SafeIO.IsUnder(full, destination)) throw new InvalidDataException("The ZIP contains a path outside the recovery folder.");
                     // 260 and 248 are the classic Windows full-path and directory-path limits.
                     if (full.Length >= 260 || Path.GetDirectoryName(full).Length >= 248) throw new IOException("A recovery path is too long for this Windows setup. Choose a shorter parent folder, such as C:\\Recovery.");
@@ -281,7 +281,7 @@ namespace FenroVik
                         Directory.CreateDirectory(Path.GetDirectoryName(output));
                         if (progress != null) progress("Recovering " + entry.FullName);
                         using (Stream input = entry.Open())
-                        using (FileStream out1 = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                        using (FileStream file = new FileStream(output, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
                             // Data is copied in 1 MiB chunks so cancellation is seen between
                             // chunks. Files written before a cancel stay in the recovery folder.
@@ -289,9 +289,9 @@ namespace FenroVik
                             while ((dataRead = input.Read(dataBuffer, 0, dataBuffer.Length)) > 0)
                             {
                                 token.ThrowIfCancellationRequested();
-                                out1.Write(dataBuffer, 0, dataRead);
+                                file.Write(dataBuffer, 0, dataRead);
                             }
-                            out1.Flush(true);
+                            file.Flush(true);
                         }
                     }
                 }

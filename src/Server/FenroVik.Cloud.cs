@@ -86,9 +86,9 @@ namespace FenroVik.Server {
             {
                 StoreState state = Load(id);
                 // Enabling from a disabled state also counts as a schedule change.
-                bool schedulechanged = !state.Profile.Enabled || state.Profile.Time!=request.Profile.Time || state.Profile.TimeZoneId!=request.Profile.TimeZoneId || state.Profile.WeekDays!=request.Profile.WeekDays || state.Profile.Frequency!=request.Profile.Frequency;
+                bool scheduleChanged = !state.Profile.Enabled || state.Profile.Time!=request.Profile.Time || state.Profile.TimeZoneId!=request.Profile.TimeZoneId || state.Profile.WeekDays!=request.Profile.WeekDays || state.Profile.Frequency!=request.Profile.Frequency;
             // Moving ActivatedUtc forward stops Monitor from judging days under the old schedule.
-            if (request.Profile.Enabled) { if (schedulechanged) state.ActivatedUtc=now; }
+            if (request.Profile.Enabled) { if (scheduleChanged) state.ActivatedUtc=now; }
             state.Profile=request.Profile; state.KeepCount=request.KeepCount; Save(state); return Status(id);
             }
         }
