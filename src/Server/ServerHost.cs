@@ -35,7 +35,7 @@ namespace FenroVik.Server
         }
         public void Start()
         {
-            listener.Start();Task.Run(new Action(Listen));
+            listener.Start();Task.Run(Listen);
             monitor=new Timer(_ =>
             {
                 // Timer callbacks can overlap. A tick is skipped while the previous one is still
@@ -60,7 +60,7 @@ namespace FenroVik.Server
                     continue;
                 }
                 // Releasing in finally returns the slot even when Handle throws.
-                Task.Run(new Action(()=>{try{Handle(context);}finally{connections.Release();}}));
+                Task.Run(()=>{try{Handle(context);}finally{connections.Release();}});
             }
         }
         private static string Body(HttpListenerRequest request)

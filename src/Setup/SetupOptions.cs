@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Globalization;
+using FenroVik.Server;
 
 namespace FenroVik.Setup
 {
@@ -29,7 +30,7 @@ namespace FenroVik.Setup
         public SetupOptions()
         {
             KeepCount=3;Time="01:00";LocalRoot=new ClientSettings().Destination;PublicIp="203.0.113.10";Port=8443;
-            DataRoot=@"C:\FenroVik Backup Clients\Clients";Sender="";AppPassword="";CompanyEmail="";
+            DataRoot=ServerConfig.DefaultDataRoot;Sender="";AppPassword="";CompanyEmail="";
             CustomerName="";
         }
         /// <summary>
